@@ -1,0 +1,6 @@
+namespace Flipr;
+
+public sealed class FliprException : Exception
+{
+    public FliprException(string message) : base(message) { }
+}
