@@ -57,6 +57,13 @@ public sealed class SwitcherTests : IDisposable
         EpicRegistry.SetAccountId(env.RegistryPath, epicId);
     }
 
+    /// <summary>The launcher signs in to account ID_name, and sw saves it as name.</summary>
+    Account SignInAndSave(Switcher sw, string name)
+    {
+        SignIn("TOKEN_" + name, "ID_" + name);
+        return sw.SaveCurrent(name);
+    }
+
     void AddManifest(string file, string name, string app, string installDir, bool incomplete = false)
     {
         Directory.CreateDirectory(installDir);
@@ -86,11 +93,9 @@ public sealed class SwitcherTests : IDisposable
     public void SwitchesWithAGameAndBackWithTheRefreshedLogin()
     {
         AddManifest("a.item", "Fortnite", "Fortnite", Path.Combine(root, "Games", "Fortnite"));
-        SignIn("TOKEN_B", "ID_B");
         var sw = new Switcher(env);
-        var b = sw.SaveCurrent("B");
-        SignIn("TOKEN_A", "ID_A");
-        var a = sw.SaveCurrent("A");
+        var b = SignInAndSave(sw, "B");
+        var a = SignInAndSave(sw, "A");
         Write(Ini, IniText("TOKEN_A2"));   // the launcher renewed A's login meanwhile
         var game = sw.Games().Single();
 
@@ -119,8 +124,9 @@ public sealed class SwitcherTests : IDisposable
         Write(OtherIni, "[Launcher]\r\nLastActiveTab=library");
 
         sw.SwitchTo(a);
-        Assert.Equal("[Launcher]\r\nLastActiveTab=library\r\n" + IniText("TOKEN_A")[IniText("TOKEN_A").IndexOf("[RememberMe]")..IniText("TOKEN_A").IndexOf("[Social")],
-            File.ReadAllText(OtherIni));
+        var full = IniText("TOKEN_A");
+        var login = full[full.IndexOf("[RememberMe]")..full.IndexOf("[Social")];
+        Assert.Equal("[Launcher]\r\nLastActiveTab=library\r\n" + login, File.ReadAllText(OtherIni));
         Assert.False(File.Exists(Ini));
     }
 
@@ -128,9 +134,8 @@ public sealed class SwitcherTests : IDisposable
     public void AlreadySignedInJustStartsTheGameEvenWhileOneRuns()
     {
         AddManifest("a.item", "Fortnite", "Fortnite", Path.Combine(root, "Games", "Fortnite"));
-        SignIn("TOKEN_A", "ID_A");
         var sw = new Switcher(env);
-        var a = sw.SaveCurrent("A");
+        var a = SignInAndSave(sw, "A");
         running = "Fortnite";
 
         sw.SwitchTo(a, sw.Games()[0]);
@@ -142,9 +147,8 @@ public sealed class SwitcherTests : IDisposable
     [Fact]
     public void ARunningGameStopsTheSwitchBeforeAnythingChanges()
     {
-        SignIn("TOKEN_B", "ID_B");
         var sw = new Switcher(env);
-        var b = sw.SaveCurrent("B");
+        var b = SignInAndSave(sw, "B");
         SignIn("TOKEN_A", "ID_A");
         running = "Rocket League";
 
@@ -158,9 +162,8 @@ public sealed class SwitcherTests : IDisposable
     [Fact]
     public void AddsAnAccountButNeverSignsOutAnUnsavedOne()
     {
-        SignIn("TOKEN_A", "ID_A");
         var sw = new Switcher(env);
-        sw.SaveCurrent("A");
+        SignInAndSave(sw, "A");
 
         sw.SignOutForNewAccount();
         var text = File.ReadAllText(Ini);
@@ -185,11 +188,9 @@ public sealed class SwitcherTests : IDisposable
     [Fact]
     public void ChangesToAccountsOutliveStaleListsAndOtherSwitchers()
     {
-        SignIn("TOKEN_A", "ID_A");
         var sw = new Switcher(env);
-        var a = sw.SaveCurrent("A");
-        SignIn("TOKEN_B", "ID_B");
-        var b = sw.SaveCurrent("B");
+        var a = SignInAndSave(sw, "A");
+        var b = SignInAndSave(sw, "B");
 
         var stale = sw.Find(a.Id)!;
         sw.Reload();
@@ -248,9 +249,8 @@ public sealed class SwitcherTests : IDisposable
     [Fact]
     public async Task WaitsForABusyAccountsFileAndKeepsTheAccountsWhenItStaysLocked()
     {
-        SignIn("TOKEN_A", "ID_A");
         var sw = new Switcher(env);
-        sw.SaveCurrent("A");
+        SignInAndSave(sw, "A");
         var path = Path.Combine(env.DataDir, "accounts.json");
 
         var hold = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
@@ -278,9 +278,8 @@ public sealed class SwitcherTests : IDisposable
     [Fact]
     public void ADamagedOrMissingLoginSaysToRemoveTheAccount()
     {
-        SignIn("TOKEN_B", "ID_B");
         var sw = new Switcher(env);
-        var b = sw.SaveCurrent("B");
+        var b = SignInAndSave(sw, "B");
         SignIn("TOKEN_A", "ID_A");
 
         File.WriteAllBytes(LoginFile(b), [1, 2, 3, 4]);
