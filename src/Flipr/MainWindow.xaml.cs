@@ -56,12 +56,13 @@ public partial class MainWindow : Window
 
     void Refresh()
     {
-        var current = sw.Current();
+        var (_, unsaved, current) = sw.CheckNewSignIn();
+        var selected = Selected;
         listing = true;
         AccountList.ItemsSource = sw.S.Accounts.Select(a => new Row(a, Paint(a.Color ?? "#9CA3AF"), a.Id == current?.Id ? "signed in" : "")).ToList();
-        AccountList.SelectedIndex = Selected == null ? -1 : sw.S.Accounts.IndexOf(Selected);
+        AccountList.SelectedIndex = selected == null ? -1 : sw.S.Accounts.IndexOf(selected);
         listing = false;
-        SaveSignedInButton.Visibility = sw.SignedInUnsaved() ? Visibility.Visible : Visibility.Collapsed;
+        SaveSignedInButton.Visibility = unsaved ? Visibility.Visible : Visibility.Collapsed;
         ShowSelected();
     }
 
