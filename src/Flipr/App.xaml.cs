@@ -122,8 +122,8 @@ public partial class App : Application
         try { sb.AppendLine("raw: " + File.ReadAllText(path).Replace("\r", "").Replace("\n", " ")); }
         catch (Exception ex) { sb.AppendLine("raw read failed: " + ex.GetType().Name + " " + ex.Message); }
         var sw = new Switcher(env);
-        sb.AppendLine($"accounts loaded: {sw.S.Accounts.Count} -> {string.Join(", ", sw.S.Accounts.Select(a => a.Id + "=" + a.Name))}");
-        sb.AppendLine($"match: {sw.S.Accounts.Any(a => a.Id == accountId)}");
+        sb.AppendLine($"accounts loaded: {sw.Settings.Accounts.Count} -> {string.Join(", ", sw.Settings.Accounts.Select(a => a.Id + "=" + a.Name))}");
+        sb.AppendLine($"match: {sw.Settings.Accounts.Any(a => a.Id == accountId)}");
         File.WriteAllText(Path.Combine(env.DataDir, "flipr-diag.txt"), sb.ToString());
         return 0;
     }

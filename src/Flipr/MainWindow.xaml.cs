@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         Try(Refresh);
     }
 
-    Account? Selected => sw.Find(sw.S.SelectedId ?? "") ?? sw.S.Accounts.FirstOrDefault();
+    Account? Selected => sw.Find(sw.Settings.SelectedId ?? "") ?? sw.Settings.Accounts.FirstOrDefault();
 
     /// <summary>Brings the window forward, restored if minimized: a second start of Flipr asks for it.</summary>
     public void BringToFront()
@@ -59,8 +59,8 @@ public partial class MainWindow : Window
         var (_, unsaved, current) = sw.CheckNewSignIn();
         var selected = Selected;
         listing = true;
-        AccountList.ItemsSource = sw.S.Accounts.Select(a => new Row(a, Paint(a.Color ?? "#9CA3AF"), a.Id == current?.Id ? "signed in" : "")).ToList();
-        AccountList.SelectedIndex = selected == null ? -1 : sw.S.Accounts.IndexOf(selected);
+        AccountList.ItemsSource = sw.Settings.Accounts.Select(a => new Row(a, Paint(a.Color ?? "#9CA3AF"), a.Id == current?.Id ? "signed in" : "")).ToList();
+        AccountList.SelectedIndex = selected == null ? -1 : sw.Settings.Accounts.IndexOf(selected);
         listing = false;
         SaveSignedInButton.Visibility = unsaved ? Visibility.Visible : Visibility.Collapsed;
         ShowSelected();

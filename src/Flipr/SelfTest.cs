@@ -84,7 +84,7 @@ public static class SelfTest
                 "launch link is Epic's own format");
 
             // Importing from the old switcher's profiles
-            Ok(sw.ImportOld() == 1 && sw.S.Accounts.Single().Name == "Fortnite" && sw.S.Accounts.Single().EpicId == "ID_OLD",
+            Ok(sw.ImportOld() == 1 && sw.Settings.Accounts.Single().Name == "Fortnite" && sw.Settings.Accounts.Single().EpicId == "ID_OLD",
                 "brings over the old switcher's profile");
             Ok(sw.ImportOld() == 0, "only imports once");
 
@@ -98,11 +98,11 @@ public static class SelfTest
                 "the saved login is encrypted on disk (no readable token)");
             Ok(!File.ReadAllText(Path.Combine(env.DataDir, "accounts.json")).Contains("TOKEN"),
                 "the account list has no login data in it");
-            Ok(sw.SaveCurrent("Other").Id == A.Id && sw.S.Accounts.Count == 2, "saving the same Epic account again doesn't make a duplicate");
+            Ok(sw.SaveCurrent("Other").Id == A.Id && sw.Settings.Accounts.Count == 2, "saving the same Epic account again doesn't make a duplicate");
 
             // Switching, and switching back
             File.WriteAllText(ini, Ini("TOKEN_A2"), new UTF8Encoding(false));
-            var acc1 = sw.S.Accounts.First(a => a.Name == "Fortnite"); // saved from the old switcher
+            var acc1 = sw.Settings.Accounts.First(a => a.Name == "Fortnite"); // saved from the old switcher
             sw.SwitchTo(acc1, games[1]);
             Ok(closes == 1, "closes Epic Games before switching");
             Ok(ReadIni().Contains("Data=TOKEN_OLD") && File.ReadAllText(other).Contains("Data=TOKEN_OLD"),
@@ -155,7 +155,7 @@ public static class SelfTest
             var (logged, unsaved, _) = sw.CheckNewSignIn();
             Ok(logged && unsaved, "notices the new sign-in");
             var C = sw.SaveCurrent("RL");
-            Ok(sw.S.Accounts.Count == 3 && C.EpicId == "ID_B", "saves the new account");
+            Ok(sw.Settings.Accounts.Count == 3 && C.EpicId == "ID_B", "saves the new account");
             sw.SwitchTo(A); // and can switch back
             Ok(ReadIni().Contains("Data=TOKEN_A2"), "and can switch back to the first one");
 
@@ -172,7 +172,7 @@ public static class SelfTest
             Ok(sw.Find(C.Id)!.Name.Length == 32, "long names are cut to 32 characters");
             var loginPath = Path.Combine(env.DataDir, "logins", C.Id + ".bin");
             sw.Remove(C);
-            Ok(!File.Exists(loginPath) && sw.S.Accounts.Count == 2, "removing an account deletes its saved login");
+            Ok(!File.Exists(loginPath) && sw.Settings.Accounts.Count == 2, "removing an account deletes its saved login");
 
             // Renaming and colouring stick even if Flipr reloaded its list meanwhile
             var inFlipr = sw.Find(A.Id)!;
@@ -195,8 +195,8 @@ public static class SelfTest
 
             // Everything is still there after reopening
             sw = new Switcher(env);
-            Ok(sw.S.Accounts.Count == 2 && sw.S.Accounts.Any(a => a.Name == "Main"), "accounts are still there after reopening");
-            sw.SwitchTo(sw.S.Accounts.First(a => a.Name == "Main"));
+            Ok(sw.Settings.Accounts.Count == 2 && sw.Settings.Accounts.Any(a => a.Name == "Main"), "accounts are still there after reopening");
+            sw.SwitchTo(sw.Settings.Accounts.First(a => a.Name == "Main"));
             Ok(ReadIni().Contains("TOKEN_A2"), "saved logins still open after reopening");
 
             // If the accounts file is busy, a save waits for it instead of giving up
@@ -206,14 +206,14 @@ public static class SelfTest
                 var releaseTask = Task.Run(() => { Thread.Sleep(600); hold.Dispose(); });
                 var waited = new Switcher(env);
                 releaseTask.Wait();
-                Ok(waited.S.Accounts.Count == 2, "a busy accounts file is waited for, not read as \"no accounts\"");
+                Ok(waited.Settings.Accounts.Count == 2, "a busy accounts file is waited for, not read as \"no accounts\"");
             }
             // …and if it can't be read at all, the already-known accounts are kept
             using (new FileStream(accountsPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
             {
-                var before = sw.S.Accounts.Count;
+                var before = sw.Settings.Accounts.Count;
                 sw.Reload();
-                Ok(sw.S.Accounts.Count == before && before == 2, "if it can't be read at all, the known accounts are kept");
+                Ok(sw.Settings.Accounts.Count == before && before == 2, "if it can't be read at all, the known accounts are kept");
             }
 
             // Several at once don't lose or mix up accounts (Flipr and a shortcut at the same time)
@@ -221,15 +221,15 @@ public static class SelfTest
             Parallel.For(0, 40, i =>
             {
                 var r = new Switcher(env);
-                if (r.S.Accounts.Count != 2) Interlocked.Increment(ref lost);
+                if (r.Settings.Accounts.Count != 2) Interlocked.Increment(ref lost);
                 if (i % 2 == 0) r.Save();
             });
-            Ok(lost == 0 && new Switcher(env).S.Accounts.Count == 2, "40 readers and savers at the same time never lose an account");
+            Ok(lost == 0 && new Switcher(env).Settings.Accounts.Count == 2, "40 readers and savers at the same time never lose an account");
 
             // A damaged saved login → a clear message, not a crash
-            var okSwitcher = sw.S.Accounts.First(a => a.Name == "Main").Id;
+            var okSwitcher = sw.Settings.Accounts.First(a => a.Name == "Main").Id;
             File.WriteAllBytes(Path.Combine(env.DataDir, "logins", okSwitcher + ".bin"), new byte[] { 1, 2, 3, 4 });
-            try { sw.SwitchTo(sw.S.Accounts.First(a => a.Name == "Main")); Ok(false, "damaged login → clear message"); }
+            try { sw.SwitchTo(sw.Settings.Accounts.First(a => a.Name == "Main")); Ok(false, "damaged login → clear message"); }
             catch (FliprException ex) { Ok(ex.Message.Contains("Remove it"), "damaged login → clear message"); }
 
             // Encryption round-trip
@@ -415,7 +415,7 @@ public static class SelfTest
             EpicRegistry.SetAccountId(@"Software\Flipr-Preview\Identifiers", "ID_ALT");
             sw.SaveCurrent("Rocket League");
             EpicRegistry.SetAccountId(@"Software\Flipr-Preview\Identifiers", "ID_MAIN");
-            sw.S.SelectedId = sw.S.Accounts[0].Id;
+            sw.Settings.SelectedId = sw.Settings.Accounts[0].Id;
             sw.Save();
 
             w = Open();
@@ -433,7 +433,7 @@ public static class SelfTest
             Snap("5-settings.png");
             w.PreviewClose();
 
-            sw.S.SelectedId = sw.S.Accounts[1].Id;
+            sw.Settings.SelectedId = sw.Settings.Accounts[1].Id;
             sw.Save();
             w.Close();
             w = Open();

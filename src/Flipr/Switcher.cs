@@ -16,7 +16,7 @@ public sealed class Switcher
 
     readonly EpicEnv env;
 
-    public Settings S { get; private set; } = new();
+    public Settings Settings { get; private set; } = new();
 
     public Switcher(EpicEnv env)
     {
@@ -30,7 +30,7 @@ public sealed class Switcher
 
     public List<Game> Games() => Game.Scan(env.ManifestsDir);
 
-    public Account? Find(string id) => S.Accounts.FirstOrDefault(a => a.Id == id);
+    public Account? Find(string id) => Settings.Accounts.FirstOrDefault(a => a.Id == id);
 
     /// <summary>Reads accounts.json again. A missing file is no accounts; one that can't be read keeps the accounts known.</summary>
     public void Reload()
@@ -38,13 +38,13 @@ public sealed class Switcher
         try
         {
             using var file = OpenAccounts(FileMode.Open);
-            S = Read(file);
+            Settings = Read(file);
         }
-        catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException) { S = new(); }
+        catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException) { Settings = new(); }
         catch (Exception ex) when (ex is IOException or JsonException) { }
     }
 
-    /// <summary>Writes S as it is.</summary>
+    /// <summary>Writes Settings as it is.</summary>
     public void Save() => Update(null);
 
     public Account? Current() => CheckNewSignIn().Item3;
@@ -55,7 +55,7 @@ public sealed class Switcher
     public (bool, bool, Account?) CheckNewSignIn()
     {
         var live = Live();
-        var account = live.IsSignedIn ? S.Accounts.FirstOrDefault(a => a.EpicId == live.AccountId) : null;
+        var account = live.IsSignedIn ? Settings.Accounts.FirstOrDefault(a => a.EpicId == live.AccountId) : null;
         return (live.IsSignedIn, live.IsSignedIn && account == null, account);
     }
 
@@ -106,8 +106,8 @@ public sealed class Switcher
     /// <summary>The account a shortcut was made for: by Flipr's id, else by the Epic account, else by the name in the shortcut.</summary>
     public Account? FindForShortcut(string accountId, string? epicId, string? nameInShortcut) =>
         Find(accountId)
-        ?? (string.IsNullOrEmpty(epicId) ? null : S.Accounts.FirstOrDefault(a => a.EpicId == epicId))
-        ?? (nameInShortcut == null ? null : S.Accounts.FirstOrDefault(a => string.Equals(a.Name, nameInShortcut, StringComparison.OrdinalIgnoreCase)));
+        ?? (string.IsNullOrEmpty(epicId) ? null : Settings.Accounts.FirstOrDefault(a => a.EpicId == epicId))
+        ?? (nameInShortcut == null ? null : Settings.Accounts.FirstOrDefault(a => string.Equals(a.Name, nameInShortcut, StringComparison.OrdinalIgnoreCase)));
 
     /// <summary>Brings over the signed-in profiles of the old switcher that aren't saved yet.</summary>
     public int ImportOld()
@@ -119,7 +119,7 @@ public sealed class Switcher
             var idFile = Path.Combine(dir, "reg_id.txt");
             if (!File.Exists(idFile)) continue;
             var login = ReadLogin(Path.Combine(dir, "Saved"), File.ReadAllText(idFile).Trim());
-            if (!login.IsSignedIn || S.Accounts.Any(a => a.EpicId == login.AccountId)) continue;
+            if (!login.IsSignedIn || Settings.Accounts.Any(a => a.EpicId == login.AccountId)) continue;
             Store(login, Path.GetFileName(dir));
             count++;
         }
@@ -244,12 +244,12 @@ public sealed class Switcher
     static Settings Read(FileStream file) => file.Length == 0 ? new() : JsonSerializer.Deserialize<Settings>(file) ?? new();
 
     /// <summary>Writes accounts.json, holding it throughout. A change is made to the accounts as the file has
-    /// them now, so that another Flipr's save meanwhile isn't undone; with none, S is written as it is.</summary>
+    /// them now, so that another Flipr's save meanwhile isn't undone; with none, Settings is written as it is.</summary>
     void Update(Action<Settings>? change)
     {
         Directory.CreateDirectory(env.DataDir);
         using var file = OpenAccounts(FileMode.OpenOrCreate);
-        var s = S;
+        var s = Settings;
         if (change != null)
         {
             try { s = Read(file); } catch (JsonException) { }
@@ -257,6 +257,6 @@ public sealed class Switcher
         }
         file.SetLength(0);
         JsonSerializer.Serialize(file, s, Json);
-        S = s;
+        Settings = s;
     }
 }

@@ -86,7 +86,7 @@ public sealed class SwitcherTests : IDisposable
         Assert.DoesNotContain("TOKEN", File.ReadAllText(Path.Combine(env.DataDir, "accounts.json")));
 
         Assert.Equal(a.Id, sw.SaveCurrent("Other").Id);
-        Assert.Equal("Main", Assert.Single(new Switcher(env).S.Accounts).Name);
+        Assert.Equal("Main", Assert.Single(new Switcher(env).Settings.Accounts).Name);
     }
 
     [Fact]
@@ -203,11 +203,11 @@ public sealed class SwitcherTests : IDisposable
         other.SetColor(other.Find(a.Id)!, "#F472B6");
         sw.Select(b.Id);   // sw's list is from before the colour
         var reread = new Switcher(env);
-        Assert.Equal(("#F472B6", b.Id), (reread.Find(a.Id)?.Color, reread.S.SelectedId));
+        Assert.Equal(("#F472B6", b.Id), (reread.Find(a.Id)?.Color, reread.Settings.SelectedId));
 
         sw.Remove(b);
         Assert.False(File.Exists(LoginFile(b)));
-        Assert.Equal(a.Id, Assert.Single(new Switcher(env).S.Accounts).Id);
+        Assert.Equal(a.Id, Assert.Single(new Switcher(env).Settings.Accounts).Id);
     }
 
     [Fact]
@@ -237,7 +237,7 @@ public sealed class SwitcherTests : IDisposable
         var sw = new Switcher(env);
 
         Assert.Equal(1, sw.ImportOld());
-        var imported = Assert.Single(sw.S.Accounts);
+        var imported = Assert.Single(sw.Settings.Accounts);
         Assert.Equal(("Fortnite", "ID_OLD"), (imported.Name, imported.EpicId));
         Assert.Equal(0, sw.ImportOld());
 
@@ -255,24 +255,24 @@ public sealed class SwitcherTests : IDisposable
 
         var hold = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
         var release = Task.Run(() => { Thread.Sleep(600); hold.Dispose(); });
-        Assert.Single(new Switcher(env).S.Accounts);
+        Assert.Single(new Switcher(env).Settings.Accounts);
         await release;
 
         using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
         {
             sw.Reload();
-            Assert.Single(sw.S.Accounts);
+            Assert.Single(sw.Settings.Accounts);
         }
 
         var lost = 0;
         Parallel.For(0, 40, i =>
         {
             var r = new Switcher(env);
-            if (r.S.Accounts.Count != 1) Interlocked.Increment(ref lost);
+            if (r.Settings.Accounts.Count != 1) Interlocked.Increment(ref lost);
             if (i % 2 == 0) r.Save();
         });
         Assert.Equal(0, lost);
-        Assert.Single(new Switcher(env).S.Accounts);
+        Assert.Single(new Switcher(env).Settings.Accounts);
     }
 
     [Fact]
