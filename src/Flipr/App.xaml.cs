@@ -98,7 +98,7 @@ public partial class App : Application
         foreach (var sc in Shell.FliprShortcuts())
         {
             var t = Shell.ReadShortcut(sc.Path);
-            if (!string.Equals(Path.GetFullPath(t?.Item1 ?? ""), Path.GetFullPath(self), StringComparison.OrdinalIgnoreCase)) continue;
+            if (!string.Equals(Path.GetFullPath(t?.Target ?? ""), Path.GetFullPath(self), StringComparison.OrdinalIgnoreCase)) continue;
             try { File.Delete(sc.Path); } catch (Exception ex) { Log("remove shortcuts", ex); }
         }
         return 0;

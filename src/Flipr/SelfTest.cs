@@ -149,7 +149,7 @@ public static class SelfTest
             sw.SignOutForNewAccount();
             Ok(!ReadIni().Contains("[RememberMe]") && EpicRegistry.AccountId(RegPath) == "" && n.Last() == "com.epicgames.launcher://",
                 "add-account: signs Epic out and opens its sign-in screen");
-            Ok(!sw.CheckNewSignIn().Item1, "waits while nobody has signed in");
+            Ok(!sw.CheckNewSignIn().SignedIn, "waits while nobody has signed in");
             File.WriteAllText(ini, Ini("TOKEN_B"), new UTF8Encoding(false));
             EpicRegistry.SetAccountId(RegPath, "ID_B");
             var (logged, unsaved, _) = sw.CheckNewSignIn();

@@ -47,12 +47,12 @@ public sealed class Switcher
     /// <summary>Writes Settings as it is.</summary>
     public void Save() => Update(null);
 
-    public Account? Current() => CheckNewSignIn().Item3;
+    public Account? Current() => CheckNewSignIn().Account;
 
-    public bool SignedInUnsaved() => CheckNewSignIn().Item2;
+    public bool SignedInUnsaved() => CheckNewSignIn().Unsaved;
 
     /// <summary>Whether the launcher is signed in, whether to an account Flipr hasn't saved, and the saved account it is.</summary>
-    public (bool, bool, Account?) CheckNewSignIn()
+    public (bool SignedIn, bool Unsaved, Account? Account) CheckNewSignIn()
     {
         var live = Live();
         var account = live.IsSignedIn ? Settings.Accounts.FirstOrDefault(a => a.EpicId == live.AccountId) : null;

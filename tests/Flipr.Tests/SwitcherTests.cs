@@ -172,7 +172,7 @@ public sealed class SwitcherTests : IDisposable
         Assert.Contains("[Social.IgnoreList]\r\nIgnoreValues=aaa", text);
         Assert.Equal("", EpicRegistry.AccountId(env.RegistryPath));
         Assert.Equal((1, LauncherUrl), (closes, opened.Last()));
-        Assert.False(sw.CheckNewSignIn().Item1);
+        Assert.False(sw.CheckNewSignIn().SignedIn);
 
         SignIn("TOKEN_B", "ID_B");
         Assert.Equal((true, true, (Account?)null), sw.CheckNewSignIn());
