@@ -24,10 +24,10 @@ public sealed record Game(string Name, string AppName, string Namespace, string 
             {
                 using var doc = JsonDocument.Parse(File.ReadAllText(file, Encoding.UTF8));
                 var root = doc.RootElement;
-                string S(string k) => root.TryGetProperty(k, out var x) && x.ValueKind == JsonValueKind.String ? x.GetString() ?? "" : "";
+                string Text(string k) => root.TryGetProperty(k, out var x) && x.ValueKind == JsonValueKind.String ? x.GetString() ?? "" : "";
                 bool Bool(string k) => root.TryGetProperty(k, out var x) && x.ValueKind == JsonValueKind.True;
 
-                var g = new Game(Clean(S("DisplayName")), S("AppName"), S("CatalogNamespace"), S("CatalogItemId"), S("InstallLocation"), S("LaunchExecutable"));
+                var g = new Game(Clean(Text("DisplayName")), Text("AppName"), Text("CatalogNamespace"), Text("CatalogItemId"), Text("InstallLocation"), Text("LaunchExecutable"));
                 if (Bool("bIsIncompleteInstall") || g.AppName.Length == 0 || g.Namespace.Length == 0 || g.ItemId.Length == 0) continue;
                 if (g.AppName.StartsWith("UE_", StringComparison.OrdinalIgnoreCase)) continue;   // the engine itself
                 if (!Directory.Exists(g.InstallDir)) continue;
