@@ -61,7 +61,7 @@ public static class SelfTest
             File.WriteAllText(Path.Combine(manifests, "c.item"), Json("Half Installed", "Half", "hh", "ii", fortniteDir, incomplete: true));
             File.WriteAllText(Path.Combine(manifests, "d.item"), "{ this is not json");
 
-            var n = new List<string>();
+            var opened = new List<string>();
             var closes = 0;
             string? running = null;
             var env = new EpicEnv
@@ -72,7 +72,7 @@ public static class SelfTest
                 DataDir = Path.Combine(root, "Flipr"),
                 OldProfilesDir = Path.Combine(root, "old"),
                 CloseLauncher = () => closes++,
-                Open = n.Add,
+                Open = opened.Add,
                 RunningGame = _ => running, // don't look at the real processes
             };
             var sw = new Switcher(env);
@@ -114,17 +114,17 @@ public static class SelfTest
             Ok(ReadIni().Split("[RememberMe]").Length == 2 && ReadIni().Split("[Offline]").Length == 2, "no duplicate login sections");
             Ok(!ReadIni().Replace("\r\n", "").Contains('\n') && File.ReadAllBytes(ini)[0] == ';',
                 "keeps Windows line endings and no added BOM");
-            Ok(n.LastOrDefault() == games[1].LaunchUrl, "starts the chosen game");
+            Ok(opened.LastOrDefault() == games[1].LaunchUrl, "starts the chosen game");
             Ok(sw.Current()?.Id == acc1.Id, "now signed in as the other account");
             sw.SwitchTo(A);
             Ok(ReadIni().Contains("Data=TOKEN_A2") && EpicRegistry.AccountId(RegPath) == "ID_A",
                 "switching back uses the refreshed login, not the old one");
-            Ok(n.LastOrDefault() == "com.epicgames.launcher://", "just switching opens the Epic launcher");
+            Ok(opened.LastOrDefault() == "com.epicgames.launcher://", "just switching opens the Epic launcher");
 
             // Already on that account: it doesn't restart Epic, it just starts the game
             var closesBefore = closes;
             sw.SwitchTo(A, games[0]);
-            Ok(closes == closesBefore && n.Last() == games[0].LaunchUrl, "already signed in: doesn't restart Epic, just starts the game");
+            Ok(closes == closesBefore && opened.Last() == games[0].LaunchUrl, "already signed in: doesn't restart Epic, just starts the game");
 
             // But a running game blocks the switch, with a message that names it
             running = "Fortnite";
@@ -139,7 +139,7 @@ public static class SelfTest
             try
             {
                 sw.SwitchTo(A, games[1]);
-                Ok(n.Last() == games[1].LaunchUrl && closes == closesAfterStart,
+                Ok(opened.Last() == games[1].LaunchUrl && closes == closesAfterStart,
                     "same account + a game open: starts the other game anyway (no error, no Epic restart)");
             }
             catch (Exception ex) { Ok(false, "same account + a game open: starts the other game anyway (" + ex.Message + ")"); }
@@ -147,7 +147,7 @@ public static class SelfTest
 
             // Adding an account: sign Epic out (keeping its device id), sign in later
             sw.SignOutForNewAccount();
-            Ok(!ReadIni().Contains("[RememberMe]") && EpicRegistry.AccountId(RegPath) == "" && n.Last() == "com.epicgames.launcher://",
+            Ok(!ReadIni().Contains("[RememberMe]") && EpicRegistry.AccountId(RegPath) == "" && opened.Last() == "com.epicgames.launcher://",
                 "add-account: signs Epic out and opens its sign-in screen");
             Ok(!sw.CheckNewSignIn().SignedIn, "waits while nobody has signed in");
             File.WriteAllText(ini, Ini("TOKEN_B"), new UTF8Encoding(false));
@@ -180,8 +180,8 @@ public static class SelfTest
             sw.Rename(inFlipr, "Renamed");
             Ok(new Switcher(env).Find(A.Id)?.Name == "Renamed", "renaming sticks even if Flipr reloaded its list meanwhile");
             sw.Rename(inFlipr, "Main");
-            var half = new Switcher(env);
-            half.SetColor(half.Find(A.Id)!, "#F472B6");
+            var otherFlipr = new Switcher(env);
+            otherFlipr.SetColor(otherFlipr.Find(A.Id)!, "#F472B6");
             sw.Select(A.Id); // an unrelated save afterwards
             Ok(new Switcher(env).Find(A.Id)?.Color == "#F472B6", "a change in one Flipr isn't undone by another one saving");
 
@@ -227,8 +227,8 @@ public static class SelfTest
             Ok(lost == 0 && new Switcher(env).Settings.Accounts.Count == 2, "40 readers and savers at the same time never lose an account");
 
             // A damaged saved login → a clear message, not a crash
-            var okSwitcher = sw.Settings.Accounts.First(a => a.Name == "Main").Id;
-            File.WriteAllBytes(Path.Combine(env.DataDir, "logins", okSwitcher + ".bin"), new byte[] { 1, 2, 3, 4 });
+            var mainId = sw.Settings.Accounts.First(a => a.Name == "Main").Id;
+            File.WriteAllBytes(Path.Combine(env.DataDir, "logins", mainId + ".bin"), new byte[] { 1, 2, 3, 4 });
             try { sw.SwitchTo(sw.Settings.Accounts.First(a => a.Name == "Main")); Ok(false, "damaged login → clear message"); }
             catch (FliprException ex) { Ok(ex.Message.Contains("Remove it"), "damaged login → clear message"); }
 
@@ -278,12 +278,12 @@ public static class SelfTest
                 "deleting an account's shortcuts leaves the others alone");
 
             // Which shortcut started Flipr (only when running as Flipr.exe)
-            var flProbe = Environment.ProcessPath ?? "";
-            if (flProbe.EndsWith("Flipr.exe", StringComparison.OrdinalIgnoreCase))
+            var exePath = Environment.ProcessPath ?? "";
+            if (exePath.EndsWith("Flipr.exe", StringComparison.OrdinalIgnoreCase))
             {
                 var probeLnk = Path.Combine(deskTest, "Probe (Main).lnk");
                 var resultFile = Path.Combine(root, "linkcheck.txt");
-                Shell.CreateShortcut(probeLnk, flProbe, "--linkcheck \"" + resultFile + "\"", "", "t");
+                Shell.CreateShortcut(probeLnk, exePath, "--linkcheck \"" + resultFile + "\"", "", "t");
                 var psi = new System.Diagnostics.ProcessStartInfo(probeLnk) { UseShellExecute = true };
                 using (var p = System.Diagnostics.Process.Start(psi)) p?.WaitForExit(20000);
                 for (int waited = 0; waited < 50 && !File.Exists(resultFile); waited++) Thread.Sleep(100);
@@ -359,11 +359,11 @@ public static class SelfTest
 
         var manifestsDir = Path.Combine(root, "Manifests");
         Directory.CreateDirectory(manifestsDir);
-        var here = Environment.GetFolderPath(Environment.SpecialFolder.Windows).Replace("\\", "\\\\");
+        var windowsDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows).Replace("\\", "\\\\");
         foreach (var (name, app) in new[] { ("Fortnite", "Fortnite"), ("Rocket League®", "Sugar"), ("VALORANT", "Val"), ("Fall Guys", "Fall") })
         {
             var file = Path.Combine(manifestsDir, app + ".item");
-            File.WriteAllText(file, $"{{\"DisplayName\":\"{name}\",\"AppName\":\"{app}\",\"CatalogNamespace\":\"n\",\"CatalogItemId\":\"i\",\"InstallLocation\":\"{here}\",\"LaunchExecutable\":\"{(app == "Fortnite" ? "notepad.exe" : "none.exe")}\"}}");
+            File.WriteAllText(file, $"{{\"DisplayName\":\"{name}\",\"AppName\":\"{app}\",\"CatalogNamespace\":\"n\",\"CatalogItemId\":\"i\",\"InstallLocation\":\"{windowsDir}\",\"LaunchExecutable\":\"{(app == "Fortnite" ? "notepad.exe" : "none.exe")}\"}}");
         }
         // Use the real Epic Games install if there is one (shows its real games)
         var realManifests = EpicEnv.Real().ManifestsDir;
